@@ -12,7 +12,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows;
@@ -65,7 +64,7 @@ internal class Remix
     /// Every click goes through this wrapper, so an exception becomes a message box instead of
     /// ending the app; this is how Primary's hash mismatch reaches the user.
     /// </summary>
-    private void Bind(string n, System.Action action)
+    private void Bind(string n, Action action)
     {
         B(n).Click += (sender, args) =>
         {
@@ -285,7 +284,7 @@ internal class Remix
             if (test) { Console.WriteLine(tab + " " + info.FileName); return; }
             // Disposing the Process object releases only the handle; the started program keeps
             // running.
-            using (Process p = Process.Start(info)) { usage = "Launch requested    /    32.11"; Render(); }
+            using (Process.Start(info)) { usage = "Launch requested    /    32.11"; Render(); }
         }
     }
 

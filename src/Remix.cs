@@ -50,7 +50,7 @@ internal class Remix
         return (Brush)new BrushConverter().ConvertFromString(hex);
     }
 
-    private Button B(string n)
+    private Button FindButton(string n)
     {
         return (Button)win.FindName(n);
     }
@@ -66,7 +66,7 @@ internal class Remix
     /// </summary>
     private void Bind(string n, Action action)
     {
-        B(n).Click += (sender, args) =>
+        FindButton(n).Click += (sender, args) =>
         {
             try { action(); }
             catch (Exception error) { MessageBox.Show(win, error.Message, "Project Remix"); }
@@ -180,10 +180,10 @@ internal class Remix
         // Checked again on every render, so a folder that is moved or deleted while the app is
         // open falls back to the unlinked state.
         bool ok = IsArchive(folder);
-        string[] n = { "Play", "Library", "Donate" };
-        for (int i = 0; i < 3; i++)
+        string[] tabs = { "Play", "Library", "Donate" };
+        for (int i = 0; i < tabs.Length; i++)
         {
-            Button item = B(n[i]);
+            Button item = FindButton(tabs[i]);
             item.Background = i == tab ? Paint("#FFE127") : Brushes.Transparent;
             item.Foreground = i == tab ? Paint("#071025") : Brushes.White;
         }
@@ -195,20 +195,20 @@ internal class Remix
         Text("Summary", soon ? "Donations are closed. The launcher is free to use."
             : ok ? "Open the local 32.11 launcher. Epic may require a newer build. Archived matches are unavailable."
             : "Choose your extracted Remix 32.11 folder to continue.");
-        B("Primary").Content = soon ? "Back to Play" : ok ? "Play Remix" : "Locate Remix";
+        FindButton("Primary").Content = soon ? "Back to Play" : ok ? "Play Remix" : "Locate Remix";
         // Mirrors the Second handler in Run: Library on the Play tab, otherwise a size check when
         // linked or a folder dialog when not.
-        B("Second").Content = tab == 0 ? "My library" : ok ? busy ? "Checking..." : "Check size" : "Locate Remix";
-        B("Second").Visibility = soon ? Visibility.Collapsed : Visibility.Visible;
+        FindButton("Second").Content = tab == 0 ? "My library" : ok ? busy ? "Checking..." : "Check size" : "Locate Remix";
+        FindButton("Second").Visibility = soon ? Visibility.Collapsed : Visibility.Visible;
         Text("Status", soon ? "COMING LATER" : ok ? "ARCHIVE DETECTED    /    32.11" : "ARCHIVE NOT LINKED");
         Text("Caption", soon ? "No payments enabled" : "Project Remix   /   Chapter 5 Remix");
         Text("Location", soon ? "You can still use Play and Library."
             : ok ? (test ? "Local archive    /    32.11-CL-38202817" : folder)
             : "Select your existing 32.11 folder. No extra copy is made.");
-        B("Browse").Visibility = ok && !soon ? Visibility.Visible : Visibility.Collapsed;
-        B("Choose").Content = ok ? "Change folder" : "Locate Remix";
-        B("Choose").Visibility = soon ? Visibility.Collapsed : Visibility.Visible;
-        B("Forget").Visibility = !soon && folder != "" ? Visibility.Visible : Visibility.Collapsed;
+        FindButton("Browse").Visibility = ok && !soon ? Visibility.Visible : Visibility.Collapsed;
+        FindButton("Choose").Content = ok ? "Change folder" : "Locate Remix";
+        FindButton("Choose").Visibility = soon ? Visibility.Collapsed : Visibility.Visible;
+        FindButton("Forget").Visibility = !soon && folder != "" ? Visibility.Visible : Visibility.Collapsed;
         Text("Foot", soon ? "Project Remix    /    Independent fan project"
             : ok ? (usage == "" ? "Linked in place    /    No duplicate install" : usage)
             : "Your folders stay on this PC.");
